@@ -223,7 +223,7 @@ namespace IceCube {
 
                 // Players are moved only while the game state is ordered before GAMEOVER.
                 // Likewise, the vs-bots flag and the team ids are stored only then.
-                if (GameplayManager.Instance.CurrentGameState < GameplayManager.GameStates.GAMEOVER) {
+                if (GameplayManager.Instance.CurrentGameState < GameplayState.GAMEOVER) {
                     foreach (var player in PlayerManager.Instance.thePlayers) {
                         if (player.isAI)
                             GameplayManager.Instance.RequestTeamSwitch(player.PlayerId, aiTeam);

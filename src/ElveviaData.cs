@@ -53,10 +53,10 @@ namespace IceCube {
         /// Siege gets two-team siege data. Arena, and any other rules type, gets the arena builder.
         /// </summary>
         private static string CreateForm() {
-            if (GameMode.currentRules == GameRulesType.Siege) {
+            if (GameMode.currentRules == GameRulesType.SIEGE_RULES) {
                 return RsiDataBase() + RsiSiegeData();
             }
-            if (GameMode.currentRules == GameRulesType.Arena) {
+            if (GameMode.currentRules == GameRulesType.ARENA_RULES) {
                 return RsiDataBase() + RsiArenaData();
             }
             return RsiDataBase() + RsiArenaData();

@@ -18,6 +18,22 @@ namespace IceCube
     class ServerGUI
     {
         /// <summary>
+        /// Postfix on the rules' OnGUI. On the server it draws the time left in the round, the
+        /// Next Round button and the player list.
+        /// </summary>
+        [HarmonyPatch("OnGUI")]
+        [HarmonyPostfix]
+        private static void DrawServerGUI(BaseRules __instance)
+        {
+            if (!Network.isServer)
+                return;
+            GetRemainingTime(__instance.RoundTimeSeconds - GameplayManager.Instance.GameTimeElapsed);
+            if (GUILayout.Button("Next Round"))
+                NextRoundButton(__instance);
+            DrawPlayerList(__instance);
+        }
+
+        /// <summary>
         /// A team header is shown only for names longer than three characters, but the box of
         /// player rows is drawn for every team. After a match the header adds won and kills, and in
         /// siege also base damage and score.

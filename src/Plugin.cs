@@ -212,10 +212,12 @@ namespace IceCube {
         }
 
         /// <summary>
-        /// Snapshots are recorded only once roundTime is positive. For example, when roundTime is
-        /// 120, the entry is {"timestamp" : 120, "players" : [ ...stats... ]}.
+        /// roundTime is taken from the game's match clock, and snapshots are recorded only once it
+        /// is positive. For example, when roundTime is 120, the entry is
+        /// {"timestamp" : 120, "players" : [ ...stats... ]}.
         /// </summary>
         public static void AppendMovementTracker(string stats) {
+            roundTime = (int)GameplayManager.Instance.GameTimeElapsed;
             if (roundTime > 0) {
                 movementTracker.Add("{\"timestamp\" : " + roundTime.ToString() + ", \"players\" : [" + stats + "]}");
             }

@@ -6,6 +6,7 @@
 using HarmonyLib;
 
 namespace IceCube {
+    [HarmonyPatch]
     internal class RepairAndAmmo {
         [HarmonyPatch(typeof(RepairStation))]
         [HarmonyPatch("Instantiate")]

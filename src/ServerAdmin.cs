@@ -6,7 +6,6 @@
  * ping. PingServerStarting builds the one-off validation form.
  */
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -140,7 +139,7 @@ namespace IceCube
         /// </summary>
         public static string PingServerStarting()
         {
-            string formData = "{\"Server\": \"" + Plugin.elveviaServerName + "\", \"Passcode\": \"" + Plugin.elveviaPassword + "\", \"Version\": \"" + PluginInfo.PLUGIN_VERSION + "\", \"GameMode\": \"" + GameMode.current.ToString() + "\", \"Name\": \"" + ServerDectector.ServerName + "\"}";
+            string formData = "{\"Server\": \"" + Plugin.elveviaServerName + "\", \"Passcode\": \"" + Plugin.elveviaPassword + "\", \"Version\": \"" + PluginInfo.PLUGIN_VERSION + "\", \"GameMode\": \"" + GameMode.currentRules.ToString() + "\", \"Name\": \"" + ServerDectector.ServerName + "\"}";
             return formData;
         }
         

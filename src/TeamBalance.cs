@@ -54,9 +54,16 @@ namespace IceCube
         }
 
         /// <summary>
-        /// Both createNewPlayer overloads share this postfix.
+        /// Both createNewPlayer overloads share this postfix: Harmony applies one target per
+        /// method, so the joining human's overload comes through Postfix_createNewHuman.
         /// </summary>
         [HarmonyPatch(nameof(PlayerManager.createNewPlayer), new System.Type[] { typeof(PlayerInfo) })]
+        [HarmonyPostfix]
+        static void Postfix_createNewHuman()
+        {
+            Postfix_createNewPlayer();
+        }
+
         [HarmonyPatch(nameof(PlayerManager.createNewPlayer), new System.Type[] { })]
         [HarmonyPostfix]
         static void Postfix_createNewPlayer()
