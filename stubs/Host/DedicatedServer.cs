@@ -61,7 +61,7 @@ public static class DedicatedServer {
                     players.RemovePlayer(players.FindPlayerByName(words[1]));
                     break;
                 case "!say":
-                    Chat.ServerRecieveChat(players.FindPlayerByName(words[1]).Name, string.Join(" ", words.Skip(2)));
+                    Chat.ServerRecieveChat(words[1], string.Join(" ", words.Skip(2)));
                     break;
                 case "!kill":
                     Kill(players.FindPlayerByName(words[1]), players.FindPlayerByName(words[2]));
