@@ -83,18 +83,22 @@ public class ServerFixture {
     }
 
     /// <summary>
-    /// What the server printed while the action ran.
+    /// What the server printed while the action ran and, where a text is given, the frames after
+    /// it until the server has printed that text.
     /// </summary>
-    public string Said(Action action) {
+    public string Said(Action action, string until = null) {
         int mark = Output.ToString().Length;
         action();
+        if (until != null)
+            RunFrames(() => Output.ToString().IndexOf(until, mark) >= 0);
         return Output.ToString().Substring(mark);
     }
 
     /// <summary>
-    /// The body of the first request to the page that arrives after the action, with frames run.
+    /// The body of the first request to the page, holding the text, that arrives after the action,
+    /// with frames run until it does.
     /// </summary>
-    public string NextRequest(string page, Action action) {
+    public string NextRequest(string page, string containing, Action action) {
         int mark;
         lock (Requests)
             mark = Requests.Count;
@@ -102,7 +106,7 @@ public class ServerFixture {
         string body = null;
         RunFrames(() => {
             lock (Requests)
-                body = Requests.Skip(mark).Where(r => r.Path.EndsWith(page)).Select(r => r.Body).FirstOrDefault();
+                body = Requests.Skip(mark).Where(r => r.Path.EndsWith(page) && r.Body.Contains(containing)).Select(r => r.Body).FirstOrDefault();
             return body != null;
         });
         return body;
