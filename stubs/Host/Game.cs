@@ -197,12 +197,14 @@ public class PlayerManager {
         player.myMover.transform.position = new Vector3(UnityEngine.Random.Range(-500, 500), 0, UnityEngine.Random.Range(-500, 500));
         thePlayers.Add(player);
         TeamManager.Instance.theTeams.OrderBy(t => t.players.Count).First().AddPlayer(player);
+        Console.WriteLine("[game] " + player.Name + " joined " + player.myTeam.TeamName);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemovePlayer(PlayerInfo RemovedPlayer) {
         thePlayers.Remove(RemovedPlayer);
         RemovedPlayer.myTeam.players.Remove(RemovedPlayer);
+        Console.WriteLine("[game] " + RemovedPlayer.Name + " left");
     }
 }
 
