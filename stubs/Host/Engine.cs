@@ -51,10 +51,6 @@ namespace UnityEngine {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-
-        public T GetComponent<T>() where T : class {
-            return gameObject.GetComponent<T>();
-        }
     }
 
     public class Transform : Component {
@@ -211,7 +207,7 @@ namespace UnityEngine {
         public static bool isServer;
     }
 
-    public enum RPCMode { Server, Others, All }
+    public enum RPCMode { All }
 
     public struct NetworkPlayer {
     }
