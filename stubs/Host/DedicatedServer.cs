@@ -91,12 +91,13 @@ public static class DedicatedServer {
 
     private static void Kill(PlayerInfo killer, PlayerInfo victim) {
         SessionStats stats = GameplayManager.Instance.SessionStats;
-        stats.GetStats(killer.PlayerId).Kills++;
+        PlayerStats killerStats = stats.GetStats(killer.PlayerId);
+        killerStats.Kills++;
         stats.GetStats(victim.PlayerId).Deaths++;
         stats.GetTeamStats(killer.myTeam.TeamId).Kills++;
         killer.myTeam.score++;
         victim.isAlive = false;
-        stats.GetStats(killer.PlayerId).AddKillLog(killer, victim);
+        killerStats.AddKillLog(killer, victim);
     }
 
     private static void PrintStatus() {
