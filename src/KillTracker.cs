@@ -5,6 +5,7 @@
  */
 using HarmonyLib;
 using System;
+using System.Globalization;
 using System.Security.Cryptography;
 
 namespace IceCube {
@@ -29,12 +30,13 @@ namespace IceCube {
             if (theKill == null)
                 return;
             // Builds the body of the entry, and the braces are added when it is stored. Names are
-            // escaped, positions become [x,z], and time is the game's elapsed time.
+            // escaped, positions become [x,z], and time is the game's elapsed time, with numbers
+            // written with a decimal point whatever the locale.
             var katcat = "\"kName\": \"" + JsonEscape(theKill.theKiller.Name) + "\",";
             katcat = katcat + "\"kPos\": " + XYZ(theKill.theKiller.myMover.transform.position) + ",";
             katcat = katcat + "\"dName\": \"" + JsonEscape(theKill.theDeath.Name) + "\",";
             katcat = katcat + "\"dPos\": " + XYZ(theKill.theDeath.myMover.transform.position) + ",";
-            katcat = katcat + "\"time\": " + theKill.GameTimeElapsed.ToString();
+            katcat = katcat + "\"time\": " + theKill.GameTimeElapsed.ToString(CultureInfo.InvariantCulture);
             ElveviaData.AddKill("{" + katcat + "}");
 
             // Random.Range with integer bounds excludes the upper bound, so the roll is 0..99.
@@ -54,7 +56,7 @@ namespace IceCube {
         /// Keeps only the ground-plane coordinates as a two-element array, dropping height.
         /// </summary>
         private static string XYZ(UnityEngine.Vector3 pos) {
-            return string.Format("[{0},{1}]", pos.x, pos.z);
+            return string.Format(CultureInfo.InvariantCulture, "[{0},{1}]", pos.x, pos.z);
         }
 
         private static string JsonEscape(string value) {

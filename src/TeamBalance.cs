@@ -100,8 +100,9 @@ namespace IceCube
             {
                 return;
             }
-            // Only the first AI found is kicked, one per call.
-            if(botCount > botTarget)
+            // Only the first AI found is kicked, one per call. With the bot offset enabled, an odd
+            // target allows one AI more, so the count the offset makes even is not kicked again.
+            if(botCount > botTarget + (Plugin.enableBotOffset ? botTarget % 2 : 0))
             {
                 foreach (PlayerInfo p in PlayerManager.Instance.thePlayers)
                 {

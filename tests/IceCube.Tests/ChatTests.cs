@@ -31,6 +31,11 @@ public class ChatTests {
         DedicatedServer.Type("/bots -3");
         Assert.Equal(0, TeamBalance.botTarget);
         Assert.DoesNotContain(PlayerManager.Instance.thePlayers, p => p.isAI);
+        // With the bot offset an odd target ends one above it, and stays there.
+        Plugin.enableBotOffset = true;
+        DedicatedServer.Type("/bots 7");
+        Plugin.enableBotOffset = false;
+        Assert.Equal(8, PlayerManager.Instance.thePlayers.Count);
         DedicatedServer.Type("/bots 4");
         Assert.Equal(4, PlayerManager.Instance.thePlayers.Count);
     }

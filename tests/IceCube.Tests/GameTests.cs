@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using IceCube;
 using UnityEngine;
@@ -16,12 +17,17 @@ public class GameTests {
     public void KillsBecomeKillLogEntriesAndBotsTauntNowAndThen() {
         PlayerInfo[] bots = PlayerManager.Instance.thePlayers.Where(p => p.isAI).Take(2).ToArray();
         GameplayManager.Instance.GameTimeElapsed = 42.5f;
+        bots[0].myMover.transform.position = new Vector3(1.5f, 0, -2.25f);
+        // A locale with a decimal comma still writes numbers with a point.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         string said = server.Said(() => {
             for (int i = 0; i < 100; i++)
                 DedicatedServer.Type("!kill " + bots[0].Name + " " + bots[1].Name);
         });
-        Vector3 killer = bots[0].myMover.transform.position, victim = bots[1].myMover.transform.position;
-        Assert.Equal("{\"kName\": \"" + bots[0].Name + "\",\"kPos\": [" + killer.x + "," + killer.z + "],\"dName\": \"" + bots[1].Name
+        CultureInfo.CurrentCulture = culture;
+        Vector3 victim = bots[1].myMover.transform.position;
+        Assert.Equal("{\"kName\": \"" + bots[0].Name + "\",\"kPos\": [1.5,-2.25],\"dName\": \"" + bots[1].Name
             + "\",\"dPos\": [" + victim.x + "," + victim.z + "],\"time\": 42.5}", Plugin.killLog.Last());
         Assert.Contains("[chat] [all] " + bots[0].Name + ": ", said);
         Assert.Contains("[chat] [all] " + bots[1].Name + ": ", said);
