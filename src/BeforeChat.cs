@@ -144,10 +144,12 @@ namespace IceCube {
                     if (args[1] == "balance") {
                         IceCube.SendText("Not Implimented Yet.");
                     } else {
-                        // A word that is not a number makes int.Parse throw here. A number is
-                        // clamped to 0..32 before it is applied. For example, "bots 50" sets 32
-                        // and "bots -3" sets 0.
-                        int bot_count = int.Parse(args[1]);
+                        // A word that is not a number changes nothing. A number is clamped to
+                        // 0..32 before it is applied. For example, "bots 50" sets 32 and
+                        // "bots -3" sets 0.
+                        int bot_count;
+                        if (!int.TryParse(args[1], out bot_count))
+                            return;
                         if (bot_count < 0)
                             bot_count = 0;
                         if (bot_count > 32)
@@ -199,7 +201,7 @@ namespace IceCube {
                 }
             }
             if (args[0] == "15secs") {
-                GameplayManager.Instance.remainingReadyTime += 30f;
+                GameplayManager.Instance.remainingReadyTime += 15f;
             }
             if (args[0] == "vsmode") {
                 // By default, humans are moved to the first team in theTeams and bots to the
@@ -275,7 +277,7 @@ namespace IceCube {
                 }
             }
             if (args[0] == "testmod") {
-                if (args[1] == "checkmove") {
+                if (args.Length > 1 && args[1] == "checkmove") {
                     // Reports how many movement snapshots Plugin has collected so far.
                     IceCube.SendText("Movement Check Count: " + Plugin.movementTracker.Count.ToString());
                 }

@@ -88,6 +88,7 @@ namespace IceCube
                     // The kick goes through the rules object, and the rest of this row is not
                     // drawn.
                     instance.ForceKickPlayer(playerInfo);
+                    GUILayout.EndHorizontal();
                     return;
                 }
                 GUILayout.Label("| State : " + (playerInfo.isAlive ? "Alive" : "Dead") + "");

@@ -134,12 +134,12 @@ namespace IceCube
         }
 
         /// <summary>
-        /// Built by plain concatenation from the configured server name, passcode, plugin version,
-        /// current game mode and detected server name.
+        /// Built by concatenation from the configured server name and passcode, both escaped, the
+        /// plugin version, current game mode and detected server name.
         /// </summary>
         public static string PingServerStarting()
         {
-            string formData = "{\"Server\": \"" + Plugin.elveviaServerName + "\", \"Passcode\": \"" + Plugin.elveviaPassword + "\", \"Version\": \"" + PluginInfo.PLUGIN_VERSION + "\", \"GameMode\": \"" + GameMode.currentRules.ToString() + "\", \"Name\": \"" + ServerDectector.ServerName + "\"}";
+            string formData = "{\"Server\": \"" + JsonEscape(Plugin.elveviaServerName) + "\", \"Passcode\": \"" + JsonEscape(Plugin.elveviaPassword) + "\", \"Version\": \"" + PluginInfo.PLUGIN_VERSION + "\", \"GameMode\": \"" + GameMode.currentRules.ToString() + "\", \"Name\": \"" + ServerDectector.ServerName + "\"}";
             return formData;
         }
         

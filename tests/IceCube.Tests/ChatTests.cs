@@ -66,7 +66,7 @@ public class ChatTests {
         });
         Assert.Equal(4, TeamBalance.botTarget);
         Assert.Equal(roundTime, GameplayManager.Instance.theSelectedRules.RoundTimeSeconds);
-        Assert.Equal(2, said.Split('\n').Count(l => l.StartsWith("[Error  : Unity Log] System.FormatException")));
+        Assert.Equal(1, said.Split('\n').Count(l => l.StartsWith("[Error  : Unity Log] System.FormatException")));
     }
 
     [Fact]
@@ -89,7 +89,7 @@ public class ChatTests {
         DedicatedServer.Type("/roundtime 20");
         float ready = GameplayManager.Instance.remainingReadyTime;
         DedicatedServer.Type("/15secs");
-        Assert.Equal(ready + 30, GameplayManager.Instance.remainingReadyTime);
+        Assert.Equal(ready + 15, GameplayManager.Instance.remainingReadyTime);
     }
 
     [Fact]
