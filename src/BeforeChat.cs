@@ -197,7 +197,7 @@ namespace IceCube {
                         minutes = 5;
                     if (minutes > 90)
                         minutes = 90;
-                    GameplayManager.Instance.theSelectedRules.RoundTimeSeconds = (float)(minutes * 60);
+                    GameplayManager.Instance.theSelectedRules.RoundTimeSeconds = minutes * 60;
                 }
             }
             if (args[0] == "15secs") {

@@ -66,7 +66,7 @@ namespace IceCube {
             SiegeRules rules = (SiegeRules)GameplayManager.Instance.theSelectedRules;
             // Closes the object that RsiDataBase opened. Alpha is written first and Beta second,
             // each as a team object, and the kill log array follows.
-            string dataString = ", \"team\":["
+            return ", \"team\":["
                 + "{" + RsiDataSiegeTeam(
                     rules.AlphaTeam,
                     GameplayManager.Instance.SessionStats.GetTeamStats(rules.AlphaTeam.TeamId)
@@ -78,8 +78,6 @@ namespace IceCube {
                     GameplayManager.Instance.SessionStats.GetTeamStats(rules.BetaTeam.TeamId)
                 )
                 + "}], \"killLog\" : [" + RsiDataKillLog() + "]}";
-
-            return dataString;
         }
 
         /// <summary>
@@ -114,15 +112,13 @@ namespace IceCube {
         private static string RsiDataSiegeTeam(TeamInfo team, TeamStats stats) {
             string members = RSIDataPlayerLoader(team);
 
-            string build = "\"name\": \"" + JsonEscape(team.TeamName)
+            return "\"name\": \"" + JsonEscape(team.TeamName)
                 + "\", \"won\": \"" + stats.TeamWon.ToString()
                 + "\", \"allyBase\": \"" + stats.AllyBaseDestroyed.ToString()
                 + "\", \"enemyBase\": \"" + stats.EnemyBaseDestroyed.ToString()
                 + "\", \"baseDamage\": \"" + stats.BaseDamage.ToString()
                 + "\", \"id\": \"" + team.TeamId.ToString()
                 + "\", \"players\": [ " + members + " ]";
-
-            return build;
         }
 
         private static string RsiDataArenaFFA() {
@@ -166,12 +162,11 @@ namespace IceCube {
         private static string RsiDataArenaTeam(TeamInfo team, TeamStats stats) {
             string members = RSIDataPlayerLoader(team);
 
-            string build = "\"name\": \"" + JsonEscape(team.TeamName)
+            return "\"name\": \"" + JsonEscape(team.TeamName)
                 + "\", \"won\": \"" + stats.TeamWon.ToString()
                 + "\", \"id\": \"" + team.TeamId.ToString()
                 + "\", \"score\": \"" + team.score.ToString()
                 + "\", \"players\": [ " + members + " ]";
-            return build;
         }
 
         /// <summary>
@@ -222,7 +217,7 @@ namespace IceCube {
                 weaponDamageString = weaponDamageString + ", \"" + JsonEscape(weapon.Key) + "\":" + Math.Round(weapon.Value).ToString();
             }
 
-            string build = "\"name\" : \"" + JsonEscape(player.Name)
+            return "\"name\" : \"" + JsonEscape(player.Name)
                 + "\", \"isAlive\" : \"" + player.isAlive.ToString()
                 + "\", \"isAI\" : \"" + player.isAI.ToString()
                 + "\", \"rank\" : \"" + player.MechRank.ToString()
@@ -236,7 +231,6 @@ namespace IceCube {
                 + "\", \"shotsFired\" : \"" + stats.ShotFired.ToString()
                 + "\", \"shotsHits\" : \"" + stats.ShotsHit.ToString()
                 + "\", \"weaponDamage\" : {" + weaponDamageString + "}";
-            return build;
         }
 
         /// <summary>

@@ -9,18 +9,16 @@ namespace IceCube {
     [HarmonyPatch("StartMatchPrep")]
     internal class MapTimeEditor {
         private static void Postfix() {
-            var mapname = (string)LevelData.Instance.LevelName;
+            var mapname = LevelData.Instance.LevelName;
             // The rules object's name picks the siege table, and all other rules use the arena
             // table. The stored minutes are converted to seconds, so 20 becomes 1200.
             if (GameplayManager.Instance.theSelectedRules.name == "SiegeRuleObject") {
                 if (Plugin.siegeMapTime.ContainsKey(mapname)) {
-                    var value = Plugin.siegeMapTime[mapname];
-                    GameplayManager.Instance.theSelectedRules.RoundTimeSeconds = value * 60;
+                    GameplayManager.Instance.theSelectedRules.RoundTimeSeconds = Plugin.siegeMapTime[mapname] * 60;
                 }
             } else {
                 if (Plugin.arenaMapTime.ContainsKey(mapname)) {
-                    var value = Plugin.arenaMapTime[mapname];
-                    GameplayManager.Instance.theSelectedRules.RoundTimeSeconds = value * 60;
+                    GameplayManager.Instance.theSelectedRules.RoundTimeSeconds = Plugin.arenaMapTime[mapname] * 60;
                 }
             }
         }

@@ -139,8 +139,7 @@ namespace IceCube
         /// </summary>
         public static string PingServerStarting()
         {
-            string formData = "{\"Server\": \"" + JsonEscape(Plugin.elveviaServerName) + "\", \"Passcode\": \"" + JsonEscape(Plugin.elveviaPassword) + "\", \"Version\": \"" + PluginInfo.PLUGIN_VERSION + "\", \"GameMode\": \"" + GameMode.currentRules.ToString() + "\", \"Name\": \"" + ServerDectector.ServerName + "\"}";
-            return formData;
+            return "{\"Server\": \"" + JsonEscape(Plugin.elveviaServerName) + "\", \"Passcode\": \"" + JsonEscape(Plugin.elveviaPassword) + "\", \"Version\": \"" + PluginInfo.PLUGIN_VERSION + "\", \"GameMode\": \"" + GameMode.currentRules.ToString() + "\", \"Name\": \"" + ServerDectector.ServerName + "\"}";
         }
         
     }
