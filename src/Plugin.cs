@@ -16,9 +16,9 @@ using HarmonyLib;
 using UnityEngine;
 
 namespace IceCube {
-    [BepInPlugin("IceCube", "IceCube", Version)]
+    [BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, Version)]
     public class Plugin : BaseUnityPlugin {
-        internal const string Version = "0.8.6";
+        internal const string Version = PluginInfo.PLUGIN_VERSION;
         internal static BepInEx.Logging.ManualLogSource Log;
 
         internal static bool enableDynamicBotCount = false;
