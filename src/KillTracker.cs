@@ -33,9 +33,9 @@ namespace IceCube {
             // escaped, positions become [x,z], and time is the game's elapsed time, with numbers
             // written with a decimal point whatever the locale.
             var katcat = "\"kName\": \"" + JsonEscape(theKill.theKiller.Name) + "\",";
-            katcat = katcat + "\"kPos\": " + XYZ(theKill.theKiller.myMover.transform.position) + ",";
+            katcat = katcat + "\"kPos\": " + XZ(theKill.theKiller.myMover.transform.position) + ",";
             katcat = katcat + "\"dName\": \"" + JsonEscape(theKill.theDeath.Name) + "\",";
-            katcat = katcat + "\"dPos\": " + XYZ(theKill.theDeath.myMover.transform.position) + ",";
+            katcat = katcat + "\"dPos\": " + XZ(theKill.theDeath.myMover.transform.position) + ",";
             katcat = katcat + "\"time\": " + theKill.GameTimeElapsed.ToString(CultureInfo.InvariantCulture);
             ElveviaData.AddKill("{" + katcat + "}");
 
@@ -55,7 +55,7 @@ namespace IceCube {
         /// <summary>
         /// Keeps only the ground-plane coordinates as a two-element array, dropping height.
         /// </summary>
-        private static string XYZ(UnityEngine.Vector3 pos) {
+        private static string XZ(UnityEngine.Vector3 pos) {
             return string.Format(CultureInfo.InvariantCulture, "[{0},{1}]", pos.x, pos.z);
         }
 
@@ -84,15 +84,15 @@ namespace IceCube {
         /// </summary>
         private static void BotTrashTalk(PlayerInfo player, PlayerInfo deadbeat, bool attacker) {
             string val;
-            string attackerName = player.Name;
+            string speakerName = player.Name;
             if (attacker)
                 val = TrashTalk(!deadbeat.isAI, deadbeat.Name);
             else {
                 // Death taunts put the killer's name into any {0} placeholder.
                 val = string.Format(deathTaunts[UnityEngine.Random.Range(0, deathTaunts.Length)], player.Name);
-                attackerName = deadbeat.Name;
+                speakerName = deadbeat.Name;
             }
-            IceCube.SendTextAs("[all] " + attackerName, val);
+            IceCube.SendTextAs("[all] " + speakerName, val);
         }
 
         private static string TrashTalk(bool vsHuman, string theDeathName) {
