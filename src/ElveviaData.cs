@@ -36,8 +36,8 @@ namespace IceCube {
                 Plugin.Log.LogWarning("Not an instance of a server.");
                 return;
             }
-            // Sending is skipped until elveviaValidated is true, and this code never sets that
-            // flag.
+            // Sending is skipped until a success reply to CheckValidation has set
+            // elveviaValidated.
             if (!Plugin.elveviaValidated) {
                 Plugin.Log.LogWarning("Not validated for sending data.");
                 return;
